@@ -5,12 +5,12 @@ using System.Text;
 using System.IO;
 using System.Xml.Linq;
 
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Tables;
-using MigraDoc.Rendering;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Tables;
+using MigraDocCore.Rendering;
 
-using PdfSharp.Drawing;
-using PdfSharp.Pdf;
+using PdfSharpCore.Drawing;
+using PdfSharpCore.Pdf;
 
 namespace Launcher
 {
@@ -111,7 +111,7 @@ namespace Launcher
             _lastTable.Borders.Width = 0;
 
             // The true argument makes the renderer embed Unicode text.
-            PdfDocumentRenderer rendered = new MigraDoc.Rendering.PdfDocumentRenderer(true)
+            PdfDocumentRenderer rendered = new MigraDocCore.Rendering.PdfDocumentRenderer(true)
             {
                 Document = _doc
             };
@@ -280,7 +280,7 @@ namespace Launcher
                 _measureGfx = XGraphics.FromPdfPage(_measureDoc.AddPage());
             }
 
-            MigraDoc.DocumentObjectModel.Font normFont = _doc.Styles["Normal"].Font;
+            MigraDocCore.DocumentObjectModel.Font normFont = _doc.Styles["Normal"].Font;
             XFont norm = new XFont(normFont.Name, normFont.Size.Point, bold ? XFontStyle.Bold : XFontStyle.Regular);
 
             var size = _measureGfx.MeasureString(s, norm);

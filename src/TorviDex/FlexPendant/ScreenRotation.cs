@@ -1,8 +1,5 @@
 using System.Runtime.InteropServices;
 
-using Windows.ApplicationModel.Core;
-using Windows.Graphics.Display;
-using Windows.UI.Core;
 
 namespace TorviDex.FlexPendant
 {
