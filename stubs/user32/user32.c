@@ -55,8 +55,7 @@ static Display load(void)
     state_path(path);
     FILE *f = fopen(path, "r");
     if (f != NULL) {
-        if (fscanf(f, "%d %d %d %d", &d.width, &d.height, &d.orientation, &d.autoRotation) != 4)
-            d = (Display){ PANEL_WIDTH, PANEL_HEIGHT, 0, 1 };
+        fscanf(f, "%d %d %d %d", &d.width, &d.height, &d.orientation, &d.autoRotation);
         fclose(f);
     }
     return d;
