@@ -105,10 +105,11 @@ namespace Launcher
             }
 
             // This must run after parsing, because _lastHeader and _lastTable are only set while
-            // elements are parsed. Both stay null if the body has no heading or no table.
+            // elements are parsed. Both stay null if the body has no heading or no table, and
+            // are then skipped.
             AddFooter();
-            _lastHeader.Format.SpaceBefore = 40;
-            _lastTable.Borders.Width = 0;
+            if (_lastHeader != null) _lastHeader.Format.SpaceBefore = 40;
+            if (_lastTable != null) _lastTable.Borders.Width = 0;
 
             // The true argument makes the renderer embed Unicode text.
             PdfDocumentRenderer rendered = new MigraDocCore.Rendering.PdfDocumentRenderer(true)
@@ -151,11 +152,12 @@ namespace Launcher
 
         private void AddFooter()
         {
-            // The first H1 text becomes the left-hand footer text. It is null when there is no H1.
+            // The first H1 text becomes the left-hand footer text. It is null when there is no H1,
+            // and the left-hand footer text is then empty.
             string header = _htmlDoc.Descendants("H1").FirstOrDefault()?.Value.Trim();
             Section section = _doc.Sections[0];
 
-            section.Footers.Primary.AddParagraph(header);
+            section.Footers.Primary.AddParagraph(header ?? string.Empty);
 
             var p = section.Footers.Primary.AddParagraph(DateTime.Now.ToShortDateString());
             p.Format.Alignment = ParagraphAlignment.Center;
@@ -406,10 +408,10 @@ namespace Launcher
                 if (headers.Length > 0)
                 {
                     // Items are divided evenly between headers. For example, 6 items and 2 headers
-                    // put a header before items 0 and 3. With fewer items than headers,
-                    // numPerHeader is 0 and the modulo throws.
-                    int numPerHeader = rest.Length / headers.Length;
-                    if (i % numPerHeader == 0)
+                    // put a header before items 0 and 3. Left-over items stay with the last header,
+                    // and with fewer items than headers each item gets one header.
+                    int numPerHeader = Math.Max(1, rest.Length / headers.Length);
+                    if (i % numPerHeader == 0 && i / numPerHeader < headers.Length)
                     {
                         sb.Append(headers[i / numPerHeader].Value.Trim());
                         sb.Append(Environment.NewLine);

@@ -22,5 +22,22 @@ namespace Launcher.Tests
 
             Assert.Equal(2, PdfReader.Open(pdf, PdfDocumentOpenMode.Import).PageCount);
         }
+
+        [Theory]
+        [InlineData("<H1>Report</H1><H2>Summary</H2><p>All axes OK</p>")]
+        [InlineData("<p>Plain</p><table><tr><td>a</td></tr></table>")]
+        [InlineData("<table><tr><td><table><tr><th>Motors</th><th>Brakes</th></tr><tr><td>M1</td><td>M2</td><td>M3</td><td>B1</td><td>B2</td></tr></table></td></tr></table>")]
+        [InlineData("<table><tr><td><table><tr><th>Motors</th><th>Brakes</th></tr><tr><td>M1</td></tr></table></td></tr></table>")]
+        public void Convert_HandlesMissingTableOrHeadingAndUnevenCellHeaders(string body)
+        {
+            string folder = Directory.CreateTempSubdirectory().FullName;
+            string html = Path.Combine(folder, "report.html");
+            string pdf = Path.Combine(folder, "report.pdf");
+            File.WriteAllText(html, "<html><Body>" + body + "</Body></html>");
+
+            PdfConverter.Convert(html, pdf);
+
+            Assert.Equal(1, PdfReader.Open(pdf, PdfDocumentOpenMode.Import).PageCount);
+        }
     }
 }
