@@ -112,12 +112,12 @@ namespace Launcher
             if (_lastTable != null) _lastTable.Borders.Width = 0;
 
             // The true argument makes the renderer embed Unicode text.
-            PdfDocumentRenderer rendered = new MigraDocCore.Rendering.PdfDocumentRenderer(true)
+            PdfDocumentRenderer renderer = new PdfDocumentRenderer(true)
             {
                 Document = _doc
             };
-            rendered.RenderDocument();
-            rendered.PdfDocument.Save(pdfPath);
+            renderer.RenderDocument();
+            renderer.PdfDocument.Save(pdfPath);
         }
 
         private void AddToc()
@@ -282,7 +282,7 @@ namespace Launcher
                 _measureGfx = XGraphics.FromPdfPage(_measureDoc.AddPage());
             }
 
-            MigraDocCore.DocumentObjectModel.Font normFont = _doc.Styles["Normal"].Font;
+            Font normFont = _doc.Styles["Normal"].Font;
             XFont norm = new XFont(normFont.Name, normFont.Size.Point, bold ? XFontStyle.Bold : XFontStyle.Regular);
 
             var size = _measureGfx.MeasureString(s, norm);
@@ -360,7 +360,7 @@ namespace Launcher
 
                 if (extraSpace > 0)
                 {
-                    // Scale up windth for columns where min is still smaller than max.
+                    // Scale up width for columns where min is still smaller than max.
                     int[] flexCols = Enumerable.Range(0, maxColumnCount).Where(i => colWidths[i] > minColWidths[i]).ToArray();
                     for (int i = 0; i < maxColumnCount; i++)
                     {
