@@ -25,17 +25,17 @@ namespace TorviDex.FlexPendant
                 string rwiPath = ReadAppData("SoftwareInstallerRwiPath");
                 if (rwiPath == null || systemPath == null || packagePath == null)
                 {
-                    SetAppData("SoftwareInstallerStatus", $"[ERROR] Value(s) not set.");
+                    SetAppData("SoftwareInstallerStatus", "[ERROR] Value(s) not set.");
                     return;
                 }
 
                 // Check that provided paths exist.
-                if (!Directory.Exists(systemPath.ToString()))
+                if (!Directory.Exists(systemPath))
                 {
                     SetAppData("SoftwareInstallerStatus", $"[ERROR] System path '{systemPath}' not found.");
                     return;
                 }
-                if (!Directory.Exists(packagePath.ToString()))
+                if (!Directory.Exists(packagePath))
                 {
                     SetAppData("SoftwareInstallerStatus", $"[ERROR] Package path '{packagePath}' not found.");
                     return;
@@ -50,22 +50,22 @@ namespace TorviDex.FlexPendant
                 string workingDirectory = CreateVCInstallerCopy(rwiPath);
 
                 // The tool runs from the temp copy made above, not from rwiPath.
-                var process = new ProcessStartInfo();
-                process.WorkingDirectory = workingDirectory;
-                process.FileName = ExecutableName;
+                var startInfo = new ProcessStartInfo();
+                startInfo.WorkingDirectory = workingDirectory;
+                startInfo.FileName = ExecutableName;
                 // Both paths are quoted so that spaces in a folder name cannot split them into
                 // separate arguments.
-                process.Arguments = "update -sp " + QuoteArgument(systemPath) + " -pp " + QuoteArgument(packagePath);
-                process.CreateNoWindow = true;
-                process.WindowStyle = ProcessWindowStyle.Hidden;
+                startInfo.Arguments = "update -sp " + QuoteArgument(systemPath) + " -pp " + QuoteArgument(packagePath);
+                startInfo.CreateNoWindow = true;
+                startInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 // With UseShellExecute set to true, output cannot be redirected. The result is
                 // judged only by the exit code.
-                process.UseShellExecute = true;
-                process.RedirectStandardOutput = false;
+                startInfo.UseShellExecute = true;
+                startInfo.RedirectStandardOutput = false;
 
                 string status = string.Empty;
 
-                Process p = Process.Start(process);
+                Process p = Process.Start(startInfo);
                 try
                 {
                     // Waits at most 60000 ms (60 s). If the tool is still running after that, it
@@ -88,7 +88,7 @@ namespace TorviDex.FlexPendant
 
                 // The full result is written as one status string: the arguments, a folder, and
                 // [OK] or the error.
-                SetAppData("SoftwareInstallerStatus", "Arguments='" + process.Arguments + "'"
+                SetAppData("SoftwareInstallerStatus", "Arguments='" + startInfo.Arguments + "'"
                     + "\nWorkingDirectory='" + rwiPath + "'"
                     + "\nStatus: " + status);
             }
@@ -109,7 +109,7 @@ namespace TorviDex.FlexPendant
         {
             if (string.IsNullOrEmpty(rwiPath))
             {
-                throw new ArgumentException($"String is null or empty.", nameof(rwiPath));
+                throw new ArgumentException("String is null or empty.", nameof(rwiPath));
             }
 
             string destinationParentPath = Path.GetTempPath();
